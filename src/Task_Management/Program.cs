@@ -62,7 +62,7 @@ namespace PlayEngine
                     try
                     {
                         Console.WriteLine("通信を準備します…");
-                        ChannelServices.RegisterChannel(new IpcClientChannel(), true);
+                        ChannelServices.RegisterChannel(new IpcClientChannel(), Environment.OSVersion.Platform != PlatformID.Unix);
                         MessageBlock messageReceiver = (MessageBlock)Activator.GetObject(
                             typeof(MessageBlock),
                             "ipc://PlayEngine/Queue");
@@ -120,7 +120,7 @@ namespace PlayEngine
 
                 //多重起動の受信対応
                 //ここから
-                ChannelServices.RegisterChannel(new IpcServerChannel("PlayEngine"), true);
+                ChannelServices.RegisterChannel(new IpcServerChannel("PlayEngine"), Environment.OSVersion.Platform != PlatformID.Unix);
 
                 MessageBlock s = new MessageBlock();
                 s.onReceive += delegate (string e) { 
