@@ -9,5 +9,5 @@ pgrep -x Yukarinette >/dev/null || pgrep -x YNC_Neo >/dev/null || { bash "$here/
 export ALSA_CONFIG_PATH=/usr/share/alsa/alsa.conf:$here/asound.conf LANG=C.UTF-8
 "$dir/PlayEngine" "$here/../bin/PlayEngine.exe" "$@"
 rc=$?
-[ -z "$host" ] || kill $host
+[ -z "$host" ] || { kill $host; wait $host; }
 exit $rc

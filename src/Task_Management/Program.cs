@@ -130,7 +130,7 @@ namespace PlayEngine
                         FileList.Enqueue(e);
                     }
                     voiceThread.Set();
-                    Console.WriteLine("発話待ちに登録：" + t_ConfigFile);
+                    Console.WriteLine("発話待ちに登録：" + e);
                     Console.WriteLine("通信を一旦終了します。");
                 };
 

@@ -133,6 +133,7 @@ namespace Speech
 
         public void Dispose()
         {
+            Console.WriteLine("[Speech代替] " + info.EngineName + "/" + info.LibraryName + "：開放");
             File.Delete(wavFile);
         }
     }

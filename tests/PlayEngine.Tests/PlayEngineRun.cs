@@ -67,7 +67,7 @@ namespace PlayEngine.Tests
 
         public int ExitCode(int seconds = 30)
         {
-            Assert.True(process.WaitForExit(seconds * 1000), "PlayEngine が終了しません");
+            Assert.True(process.WaitForExit(seconds * 1000), "PlayEngine が終了しません:\n" + string.Join("\n", lines));
             process.WaitForExit();
             return process.ExitCode;
         }
@@ -81,15 +81,35 @@ namespace PlayEngine.Tests
         {
             if (!process.HasExited)
             {
-                using (var quit = new PlayEngineRun("quit")) quit.ExitCode();
-                if (!process.WaitForExit(10000)) process.Kill(true);
+                HandOver("quit");
+                if (!process.WaitForExit(10000))
+                {
+                    process.Kill(true);
+                    //次のテストが前の PlayEngine を見つけないよう、消えるまで待つ
+                    for (var end = DateTime.UtcNow.AddSeconds(10); Process.GetProcessesByName("PlayEngine").Length > 0 && DateTime.UtcNow < end;)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
             }
             process.WaitForExit();
-            //次のテストが前の PlayEngine を見つけないよう、消えるまで待つ
-            for (var end = DateTime.UtcNow.AddSeconds(10); Process.GetProcessesByName("PlayEngine").Length > 0 && DateTime.UtcNow < end;)
+        }
+
+        //二つ目の起動で、動いている PlayEngine に引数を渡す
+        public static void HandOver(string arg)
+        {
+            using (var second = new PlayEngineRun(arg)) second.ExitCode();
+        }
+
+        //代替ホスト（stubs/Yukarinette.sh）を起動し、その名前のプロセスが見えるまで待つ
+        public static Process StartHost(string name)
+        {
+            var host = Process.Start("bash", new[] { Path.Combine(Root, "stubs", "Yukarinette.sh"), name });
+            for (var end = DateTime.UtcNow.AddSeconds(10); Process.GetProcessesByName(name).Length == 0 && DateTime.UtcNow < end;)
             {
                 Thread.Sleep(100);
             }
+            return host;
         }
 
         //フラグファイルを書いてパスを返す

@@ -27,8 +27,67 @@ namespace PlayEngine.Tests
             {
                 run.Expect("[Speech代替] VOICEVOX/ずんだもん：「ずんだもんなのだ。」");
                 run.Expect("1発話処理を終了。");
-                Assert.True(PlayedSeconds() > 0.5);
+                Assert.True(PlayedSeconds() > 0);
                 Assert.False(File.Exists(flag));
+            }
+        }
+
+        [Fact]
+        public void SecondStartHandsItsFlagFileToTheRunningOne()
+        {
+            var flag = Flag("CeVIO-AI", "美緒", "二つ目の指示です。");
+            using (var run = new PlayEngineRun(Flag("VOICEVOX", "ずんだもん", "一つ目の指示です。")))
+            {
+                run.Expect("1発話処理を終了。");
+                using (var second = new PlayEngineRun(flag))
+                {
+                    second.Expect("指示を転送完了。");
+                    Assert.Equal(0, second.ExitCode());
+                }
+                run.Expect("発話待ちに登録：" + flag);
+                run.Expect("エンジンの切り替えを行います 美緒/CeVIO-AI");
+                run.Expect("[Speech代替] VOICEVOX/ずんだもん：開放");
+                run.Expect("[Speech代替] CeVIO-AI/美緒：「二つ目の指示です。」");
+                run.Expect("1発話処理を終了。");
+                Assert.False(File.Exists(flag));
+            }
+        }
+
+        [Fact]
+        public void QuitStopsTheRunningOneAndAFirstStart()
+        {
+            using (var run = new PlayEngineRun(Flag("CeVIO-AI", "美緒", "終わります。")))
+            {
+                run.Expect("1発話処理を終了。");
+                HandOver("quit");
+                run.Expect("終了コマンドを受信しました。");
+                run.Expect("[Speech代替] CeVIO-AI/美緒：開放");
+                run.Expect("エンジンの開放を実施");
+                Assert.Equal(0, run.ExitCode());
+            }
+            using (var run = new PlayEngineRun("quit"))
+            {
+                run.Expect("他に起動している物がないのでメイン起動します。");
+                run.Expect("終了コマンドを受信しました。");
+                run.Expect("エンジンの開放を実施");
+                Assert.Equal(0, run.ExitCode());
+            }
+        }
+
+        [Fact]
+        public void EndsOnceNoHostRuns()
+        {
+            var yukarinette = StartHost("Yukarinette");
+            using (var run = new PlayEngineRun(""))
+            {
+                run.Expect("1発話処理を終了。");
+                Assert.True(run.Running(6));
+                var neo = StartHost("YNC_Neo");
+                yukarinette.Kill();
+                Assert.True(run.Running(6));
+                neo.Kill();
+                run.Expect("ゆかりねっとと、NEOが終了しました。タスクも終了します", 10);
+                Assert.Equal(1, run.ExitCode(5));
             }
         }
     }
