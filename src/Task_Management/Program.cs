@@ -347,7 +347,7 @@ namespace PlayEngine
                                         {
                                             Console.WriteLine("CoeFont独自設定開始：");
                                             ((CoeFontController)VoiceEngine).SetKuten((float)(double)options["Kuten"]);
-                                            ((CoeFontController)VoiceEngine).SetKuten((float)(double)options["Toten"]);
+                                            ((CoeFontController)VoiceEngine).SetToten((float)(double)options["Toten"]);
                                             ((CoeFontController)VoiceEngine).SetAccessKey((string)options["SA"]);
                                             ((CoeFontController)VoiceEngine).SetAccessSecretKey(YukarinetteDist((string)options["SK"], "Shiorin"));
                                             ((CoeFontController)VoiceEngine).SetfontID((string)options["Voice"]);

@@ -166,6 +166,7 @@ namespace Speech
         string fontID = "";
 
         public void SetKuten(float value) { Kuten = value; }
+        public void SetToten(float value) { Toten = value; }
         public void SetAccessKey(string value) { accessKey = value; }
         public void SetAccessSecretKey(string value) { secretKey = value; }
         public void SetfontID(string value) { fontID = value; }
