@@ -86,10 +86,7 @@ namespace PlayEngine.Tests
                 {
                     process.Kill(true);
                     //次のテストが前の PlayEngine を見つけないよう、消えるまで待つ
-                    for (var end = DateTime.UtcNow.AddSeconds(10); Process.GetProcessesByName("PlayEngine").Length > 0 && DateTime.UtcNow < end;)
-                    {
-                        Thread.Sleep(100);
-                    }
+                    WaitUntil(() => Process.GetProcessesByName("PlayEngine").Length == 0);
                 }
             }
             process.WaitForExit();
@@ -105,11 +102,16 @@ namespace PlayEngine.Tests
         public static Process StartHost(string name)
         {
             var host = Process.Start("bash", new[] { Path.Combine(Root, "stubs", "Yukarinette.sh"), name });
-            for (var end = DateTime.UtcNow.AddSeconds(10); Process.GetProcessesByName(name).Length == 0 && DateTime.UtcNow < end;)
+            WaitUntil(() => Process.GetProcessesByName(name).Length > 0);
+            return host;
+        }
+
+        static void WaitUntil(Func<bool> done)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < end;)
             {
                 Thread.Sleep(100);
             }
-            return host;
         }
 
         //フラグファイルを書いてパスを返す
