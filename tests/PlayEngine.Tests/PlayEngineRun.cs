@@ -49,14 +49,29 @@ namespace PlayEngine.Tests
         //前に読んだ行より後で、fragment を含む行を待って返す
         public string Expect(string fragment, int seconds = 30)
         {
+            lock (lines)
+            {
+                next = Wait(fragment, next, seconds) + 1;
+                return lines[next - 1];
+            }
+        }
+
+        //IPC の受信スレッドが書く行は発話スレッドの行と前後するので、読んだ位置によらず待つ
+        public void ExpectAnywhere(string fragment)
+        {
+            Wait(fragment, 0, 30);
+        }
+
+        int Wait(string fragment, int from, int seconds)
+        {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             lock (lines)
             {
                 while (true)
                 {
-                    for (; next < lines.Count; next++)
+                    for (; from < lines.Count; from++)
                     {
-                        if (lines[next].Contains(fragment)) return lines[next++];
+                        if (lines[from].Contains(fragment)) return from;
                     }
                     var left = end - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero) Assert.Fail("「" + fragment + "」が出ません:\n" + string.Join("\n", lines));

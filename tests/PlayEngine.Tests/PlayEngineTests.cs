@@ -44,7 +44,7 @@ namespace PlayEngine.Tests
                     second.Expect("指示を転送完了。");
                     Assert.Equal(0, second.ExitCode());
                 }
-                run.Expect("発話待ちに登録：" + flag);
+                run.ExpectAnywhere("発話待ちに登録：" + flag);
                 run.Expect("エンジンの切り替えを行います 美緒/CeVIO-AI");
                 run.Expect("[Speech代替] VOICEVOX/ずんだもん：開放");
                 run.Expect("[Speech代替] CeVIO-AI/美緒：「二つ目の指示です。」");
