@@ -69,6 +69,8 @@ namespace Speech
         public event EventHandler Finished;
 
         SpeechEngineInfo info;
+        //発話ごとの表示の頭：代替品の印とエンジン/声
+        string Voice => "[Speech代替] " + info.EngineName + "/" + info.LibraryName;
         readonly string wavFile = Path.GetTempFileName();
         float volume = 1f;
         float speed = 1f;
@@ -114,7 +116,7 @@ namespace Speech
         //espeak-ng で WAV ファイルに合成し、そのパスを返す
         protected string Synthesize(string text)
         {
-            Console.WriteLine("[Speech代替] " + info.EngineName + "/" + info.LibraryName + "：「" + text + "」 音量=" + F(volume)
+            Console.WriteLine(Voice + "：「" + text + "」 音量=" + F(volume)
                 + " 話速=" + F(speed) + " 高さ=" + F(pitch) + " 抑揚=" + F(pitchRange) + OwnSettings());
             var ssml = "<speak>" + Break(PrePhoneme) + "<prosody range=\"" + ((int)((pitchRange - 1) * 100)).ToString("+0;-0") + "%\">"
                 + SecurityElement.Escape(text).Replace("。", "。" + Break(Kuten)).Replace("、", "、" + Break(Toten))
@@ -133,7 +135,7 @@ namespace Speech
 
         public void Dispose()
         {
-            Console.WriteLine("[Speech代替] " + info.EngineName + "/" + info.LibraryName + "：開放");
+            Console.WriteLine(Voice + "：開放");
             File.Delete(wavFile);
         }
     }
