@@ -49,7 +49,7 @@ namespace PlayEngine
             //ローカル変数宣言
             ISpeechController VoiceEngine = null;
             ManualResetEventSlim voiceWaitFlag = new ManualResetEventSlim(initialState: true);
-            ManualResetEventSlim voiceThread = new ManualResetEventSlim(initialState: false);
+            ManualResetEventSlim voiceThreadFlag = new ManualResetEventSlim(initialState: false);
 
             string param = (args.Length == 0) ? "" : args[0];
 
@@ -98,14 +98,14 @@ namespace PlayEngine
                     FileList.Enqueue(param); 
                 }
 
-                string prevEngine1 = "";
                 string prevEngine2 = "";
+                string prevEngine1 = "";
 
                 System.Timers.Timer processChecker = new System.Timers.Timer();
                 processChecker.Elapsed += (sender, e) => {
-                    System.Diagnostics.Process[] vProcess = System.Diagnostics.Process.GetProcessesByName("Yukarinette");
-                    System.Diagnostics.Process[] ycnProcess = System.Diagnostics.Process.GetProcessesByName("YNC_Neo");
-                    if (vProcess.Length == 0 && ycnProcess.Length == 0)
+                    System.Diagnostics.Process[] yukarinetteProcess = System.Diagnostics.Process.GetProcessesByName("Yukarinette");
+                    System.Diagnostics.Process[] yncProcess = System.Diagnostics.Process.GetProcessesByName("YNC_Neo");
+                    if (yukarinetteProcess.Length == 0 && yncProcess.Length == 0)
                     {
                         Console.WriteLine("ゆかりねっとと、NEOが終了しました。タスクも終了します");
                         stopThread = true;
@@ -122,19 +122,19 @@ namespace PlayEngine
                 //ここから
                 ChannelServices.RegisterChannel(new IpcServerChannel("PlayEngine"), Environment.OSVersion.Platform != PlatformID.Unix);
 
-                MessageBlock s = new MessageBlock();
-                s.onReceive += delegate (string e) { 
+                MessageBlock messageReceiver = new MessageBlock();
+                messageReceiver.onReceive += delegate (string e) { 
                     Console.WriteLine("着信しました。");
                     lock (FileLock)
                     {
                         FileList.Enqueue(e);
                     }
-                    voiceThread.Set();
+                    voiceThreadFlag.Set();
                     Console.WriteLine("発話待ちに登録：" + e);
                     Console.WriteLine("通信を一旦終了します。");
                 };
 
-                RemotingServices.Marshal(s, "Queue", typeof(MessageBlock));
+                RemotingServices.Marshal(messageReceiver, "Queue", typeof(MessageBlock));
                 //ここまで
                 while (!stopThread)
                 {
@@ -142,9 +142,9 @@ namespace PlayEngine
                     {
                         if(FileList.Count == 0)
                         {
-                            voiceThread.Wait();
+                            voiceThreadFlag.Wait();
                             Console.WriteLine("発話スレッドはデータを待ちます。");
-                            voiceThread.Reset();
+                            voiceThreadFlag.Reset();
                         }
 
                         lock (FileLock)
@@ -191,7 +191,7 @@ namespace PlayEngine
                             engineNames[1] = (string)dictionary["Engine1"];
                             engineNames[0] = (string)dictionary["Engine2"];
 
-                            if((VoiceEngine==null || engineNames[0] != prevEngine1) ||  engineNames[1] != prevEngine2)
+                            if((VoiceEngine==null || engineNames[0] != prevEngine2) ||  engineNames[1] != prevEngine1)
                             {
                                 Console.WriteLine("エンジンの切り替えを行います " + engineNames[0] + "/" + engineNames[1]);
                                 if (VoiceEngine != null)
@@ -205,8 +205,8 @@ namespace PlayEngine
                                             Console.WriteLine("発話の終了を検知。");
                                             voiceWaitFlag.Set();
                                     };
-                                    prevEngine1 = engineNames[0];
-                                    prevEngine2 = engineNames[1];
+                                    prevEngine2 = engineNames[0];
+                                    prevEngine1 = engineNames[1];
                                     
                                     try
                                     {
