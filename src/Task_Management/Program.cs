@@ -349,7 +349,7 @@ namespace PlayEngine
                                             ((CoeFontController)VoiceEngine).SetKuten((float)(double)options["Kuten"]);
                                             ((CoeFontController)VoiceEngine).SetToten((float)(double)options["Toten"]);
                                             ((CoeFontController)VoiceEngine).SetAccessKey((string)options["SA"]);
-                                            ((CoeFontController)VoiceEngine).SetAccessSecretKey(YukarinetteDist((string)options["SK"], "Shiorin"));
+                                            ((CoeFontController)VoiceEngine).SetAccessSecretKey(YukarinetteDec((string)options["SK"], "Shiorin"));
                                             ((CoeFontController)VoiceEngine).SetfontID((string)options["Voice"]);
 
                                         }
@@ -524,43 +524,43 @@ namespace PlayEngine
 
         //結月ゆかり拡張専用処理　簡易難読化適用
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static string YukarinetteEnc(string byt, string key)
+        private static string YukarinetteEnc(string text, string key)
         {
-            byte[] bytLib = System.Text.Encoding.ASCII.GetBytes(byt);
-            byte[] ret = System.Text.Encoding.ASCII.GetBytes(key);
+            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text);
+            byte[] keyBytes = System.Text.Encoding.ASCII.GetBytes(key);
 
             int ptr = 0;
 
-            string strs = "";
+            string code = "";
 
-            for (int i = 0; i < bytLib.Length; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
-                if (ptr < ret.Length) ptr++; else ptr = 1;
-                bytLib[i] = (byte)(bytLib[i] ^ ret[ptr - 1]);
+                if (ptr < keyBytes.Length) ptr++; else ptr = 1;
+                bytes[i] = (byte)(bytes[i] ^ keyBytes[ptr - 1]);
 
-                strs += String.Format("{0:000}", bytLib[i]);
+                code += String.Format("{0:000}", bytes[i]);
             }
-            return strs;
+            return code;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static string YukarinetteDist(string byt, string key)
+        private static string YukarinetteDec(string code, string key)
         {
-            byte[] ret = System.Text.Encoding.ASCII.GetBytes(key);
-            byte[] bytLib = new byte[byt.Length / 3];
-            for (int s = 0; s < byt.Length / 3; s++)
+            byte[] keyBytes = System.Text.Encoding.ASCII.GetBytes(key);
+            byte[] bytes = new byte[code.Length / 3];
+            for (int s = 0; s < code.Length / 3; s++)
             {
-                bytLib[s] = byte.Parse(byt.Substring(s * 3, 3));
+                bytes[s] = byte.Parse(code.Substring(s * 3, 3));
             }
 
             int ptr = 0;
-            for (int i = 0; i < bytLib.Length; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
-                if (ptr < ret.Length) ptr++; else ptr = 1;
-                bytLib[i] = (byte)(bytLib[i] ^ ret[ptr - 1]);
+                if (ptr < keyBytes.Length) ptr++; else ptr = 1;
+                bytes[i] = (byte)(bytes[i] ^ keyBytes[ptr - 1]);
 
             }
-            return System.Text.Encoding.ASCII.GetString(bytLib);
+            return System.Text.Encoding.ASCII.GetString(bytes);
         }
 
     }
