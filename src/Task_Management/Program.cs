@@ -116,8 +116,6 @@ namespace PlayEngine
                 processChecker.AutoReset = true;
                 processChecker.Enabled = true;
 
-                String t_ConfigFile = (args.Length == 0) ? "" : args[0];
-
                 //多重起動の受信対応
                 //ここから
                 ChannelServices.RegisterChannel(new IpcServerChannel("PlayEngine"), Environment.OSVersion.Platform != PlatformID.Unix);
@@ -162,7 +160,7 @@ namespace PlayEngine
                         if (File.Exists(param))
                         {
                             Console.WriteLine("発話スレッドは発話指示を開始します。");
-                            var dictionary = new Dictionary<string, object>();
+                            Dictionary<string, object> dictionary;
                             using (StreamReader reader = new StreamReader(param, Encoding.UTF8))
                             {
                                 dictionary = JsonConvert.DeserializeObject<Dictionary<string, object>>(reader.ReadToEnd());
@@ -194,8 +192,7 @@ namespace PlayEngine
                             if((VoiceEngine==null || engineNames[0] != prevEngine2) ||  engineNames[1] != prevEngine1)
                             {
                                 Console.WriteLine("エンジンの切り替えを行います " + engineNames[0] + "/" + engineNames[1]);
-                                if (VoiceEngine != null)
-                                    if (VoiceEngine != null) VoiceEngine.Dispose();
+                                if (VoiceEngine != null) VoiceEngine.Dispose();
                                 VoiceEngine = SpeechController.GetInstance(engineNames[1], engineNames[0]);
                                 if (VoiceEngine == null) VoiceEngine = SpeechController.GetInstance(engineNames[1], engineNames[0] + "64");
                                 if (VoiceEngine != null)
@@ -270,15 +267,15 @@ namespace PlayEngine
                                         }
                                         if (VoiceEngine?.GetType() == typeof(CeVIO64Controller))
                                         {
-                                            ((CeVIO64Controller)VoiceEngine).SetVoiceQuality((quality / 1f + 0.5f));
+                                            ((CeVIO64Controller)VoiceEngine).SetVoiceQuality(quality + 0.5f);
                                         }
                                         if (VoiceEngine?.GetType() == typeof(CeVIOController))
                                         {
-                                            ((CeVIOController)VoiceEngine).SetVoiceQuality(quality / 1f + 0.5f);
+                                            ((CeVIOController)VoiceEngine).SetVoiceQuality(quality + 0.5f);
                                         }
                                         if (VoiceEngine?.GetType() == typeof(CeVIOAIController))
                                         {
-                                            ((CeVIOAIController)VoiceEngine).SetVoiceQuality(quality / 1f + 0.5f);
+                                            ((CeVIOAIController)VoiceEngine).SetVoiceQuality(quality + 0.5f);
                                         }
                                     }
                                     catch
@@ -289,8 +286,7 @@ namespace PlayEngine
 
                                     if (dictionary.ContainsKey("VoiceParam"))
                                     {
-                                        var options = new Dictionary<string, object>();
-                                        options = JsonConvert.DeserializeObject<Dictionary<string, object>>(dictionary["VoiceParam"].ToString());
+                                        var options = JsonConvert.DeserializeObject<Dictionary<string, object>>(dictionary["VoiceParam"].ToString());
 
                                         if (VoiceEngine?.GetType() == typeof(CeVIOAIController))
                                         {
@@ -420,8 +416,7 @@ namespace PlayEngine
                                                             16, ws.WaveFormat.Channels), ws);
                                                 }
 
-                                                BlockAlignReductionStream stream = null;
-                                                stream = new BlockAlignReductionStream(new WaveChannel32(ws));
+                                                BlockAlignReductionStream stream = new BlockAlignReductionStream(new WaveChannel32(ws));
                                                 using (DirectSoundOut directSoundOut = new DirectSoundOut(soundDevice))
                                                 {
                                                     using (ManualResetEvent eventWaiter = new ManualResetEvent(false))
