@@ -102,7 +102,7 @@ namespace Speech
             return "";
         }
 
-        protected static string F(float value)
+        protected static string Invariant(float value)
         {
             return value.ToString(CultureInfo.InvariantCulture);
         }
@@ -116,8 +116,8 @@ namespace Speech
         //espeak-ng で WAV ファイルに合成し、そのパスを返す
         protected string Synthesize(string text)
         {
-            Console.WriteLine(Voice + "：「" + text + "」 音量=" + F(volume)
-                + " 話速=" + F(speed) + " 高さ=" + F(pitch) + " 抑揚=" + F(pitchRange) + OwnSettings());
+            Console.WriteLine(Voice + "：「" + text + "」 音量=" + Invariant(volume)
+                + " 話速=" + Invariant(speed) + " 高さ=" + Invariant(pitch) + " 抑揚=" + Invariant(pitchRange) + OwnSettings());
             var ssml = "<speak>" + Break(PrePhoneme) + "<prosody range=\"" + ((int)((pitchRange - 1) * 100)).ToString("+0;-0") + "%\">"
                 + SecurityElement.Escape(text).Replace("。", "。" + Break(Kuten)).Replace("、", "、" + Break(Toten))
                 + "</prosody>" + Break(PostPhoneme) + "</speak>";
@@ -152,7 +152,7 @@ namespace Speech
 
         protected override string OwnSettings()
         {
-            return " 前無音=" + F(PrePhoneme) + " 後無音=" + F(PostPhoneme);
+            return " 前無音=" + Invariant(PrePhoneme) + " 後無音=" + Invariant(PostPhoneme);
         }
     }
 
@@ -180,7 +180,7 @@ namespace Speech
 
         protected override string OwnSettings()
         {
-            return " 句点=" + F(Kuten) + " 読点=" + F(Toten) + " フォント=" + fontID + " アクセスキー=" + accessKey + " シークレットキー=" + secretKey;
+            return " 句点=" + Invariant(Kuten) + " 読点=" + Invariant(Toten) + " フォント=" + fontID + " アクセスキー=" + accessKey + " シークレットキー=" + secretKey;
         }
     }
 
@@ -194,7 +194,7 @@ namespace Speech
 
         protected override string OwnSettings()
         {
-            return " 声質=" + F(quality) + string.Concat(voiceParams.Select(p => " " + p.Key + "=" + p.Value));
+            return " 声質=" + Invariant(quality) + string.Concat(voiceParams.Select(p => " " + p.Key + "=" + p.Value));
         }
     }
 
