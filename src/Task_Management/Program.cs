@@ -98,8 +98,8 @@ namespace PlayEngine
                     FileList.Enqueue(param); 
                 }
 
-                string prevEngine2 = "";
                 string prevEngine1 = "";
+                string prevEngine2 = "";
 
                 System.Timers.Timer processChecker = new System.Timers.Timer();
                 processChecker.Elapsed += (sender, e) => {
